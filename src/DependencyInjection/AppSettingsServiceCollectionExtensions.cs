@@ -1,8 +1,6 @@
 using Demuxer.Sdk.Composition.Settings;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 
 namespace Demuxer.Sdk.Composition.DependencyInjection;

@@ -1,4 +1,3 @@
-using System.Collections.Frozen;
 using Demuxer.Sdk.Composition.Composing;
 using Demuxer.Sdk.Composition.Modules;
 using Demuxer.Sdk.Composition.Reporting;
