@@ -46,16 +46,16 @@ public static class AppSettingsServiceCollectionExtensions
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(configure);
 
-        AppSettingsComposition definitions = new();
+        AppSettingsComposition composition = new();
         // configure runs before anything is registered, so if it throws the services are left
         // untouched.
-        configure(definitions);
+        configure(composition);
 
         SettingDefinitions declared = DeclaredIn(services);
-        declared.Declare(definitions.Declared);
-        declared.Exclude(definitions.Excluded);
+        declared.Declare(composition.Declared);
+        declared.Exclude(composition.Excluded);
 
-        foreach ((Type options, string section) in definitions.Sections)
+        foreach ((Type options, string section) in composition.Sections)
         {
             // One factory per settings class, each bound to the section the composition named for
             // it.
